@@ -1,0 +1,3 @@
+namespace VelriVio.Launcher.Core.Backend;
+
+public sealed record LoginRequest(string Login, string Password);
