@@ -59,5 +59,11 @@ public sealed class MinecraftNoProfileException : LauncherException
 /// <summary>Microsoft authentication services are temporarily unavailable.</summary>
 public sealed class MicrosoftUnavailableException : AuthException
 {
+    public MicrosoftUnavailableException(int status)
+        : base($"Microsoft sign-in services are unavailable right now (HTTP {status}).")
+    {
+        Status = status;
+    }
+
     public int Status { get; }
 }

@@ -79,8 +79,8 @@ public sealed class BackendClient
         for (var attempt = 0; attempt < 2; attempt++)
         {
             var body = new LoginBody(login, password,
-                Totp: second?.Kind == SecondFactorKind.Totp ? second.Code : null,
-                Recovery: second?.Kind == SecondFactorKind.Recovery ? second.Code : null,
+                TotpCode: second?.Kind == SecondFactorKind.Totp ? second.Code : null,
+                RecoveryCode: second?.Kind == SecondFactorKind.Recovery ? second.Code : null,
                 EmailCode: second?.Kind == SecondFactorKind.Email ? second.Code : null,
                 Pow: pow);
             using var req = new HttpRequestMessage(HttpMethod.Post, "auth/login")

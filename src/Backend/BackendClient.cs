@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using VelriVio.Launcher.Core.Diagnostics;
-using VelriVio.Launcher.Core.Http;
 
 namespace VelriVio.Launcher.Core.Backend;
 

@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using VelriVio.Launcher.Core.Auth;
-using VelriVio.Launcher.Core.Platform;
 
 namespace VelriVio.Launcher.Core.Backend;
 

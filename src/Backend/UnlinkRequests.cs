@@ -110,3 +110,9 @@ public static class UnlinkRules
         }
         : UnlinkFailure.Other;
 }
+
+/// <summary>The result of <see cref="UnlinkRules.CheckReason"/>.</summary>
+public enum UnlinkReasonCheck { Ok, TooShort, TooLong }
+
+/// <summary>Why a submitted unlink request failed, as <see cref="UnlinkRules.Classify"/> maps it.</summary>
+public enum UnlinkFailure { Validation, NotLinked, AlreadyOpen, RateLimited, Other }

@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using VelriVio.Launcher.Core.Crypto;
-using VelriVio.Launcher.Core.Networking;
 
 namespace VelriVio.Launcher.Core.Backend;
 

@@ -31,11 +31,11 @@ public static class CrashReportBuilder
             header + crash.RawText + versions, session.Secrets,
             session.Names.Concat(CrashRedactor.LocalNames()));
 
-        // Only Text is redacted and capped; the other fields go as given, apart from the Trim
+        // Only Report is redacted and capped; the other fields go as given, apart from the Trim
         // limits. Auto false is sent as null.
         return new CrashReportUpload(
             Kind: crash.Kind,
-            MinecraftExitCode: crash.ExitCode,
+            ExitCode: crash.ExitCode,
             LauncherVersion: Trim(launcherVersion, 32),
             Os: platform.Os,
             Arch: Trim(platform.Arch, 16),
@@ -44,7 +44,7 @@ public static class CrashReportBuilder
             MinecraftVersion: session.MinecraftVersion,
             Loader: session.Loader,
             LoaderVersion: session.LoaderVersion,
-            Text: CrashRedactor.Cap(redacted),
+            Report: CrashRedactor.Cap(redacted),
             OccurredAt: DateTimeOffset.UtcNow,
             Auto: auto ? true : null,
             ShaderPack: crash.ShaderPack,

@@ -58,11 +58,19 @@ public sealed partial class DownloadManager
         string target = PathSafety.ResolveUnder(baseDir, item.RelativePath);
         // The part file sits beside the target, so the final move stays within one directory.
         string part = target + ".part";
+        // A target already in place that verifies is counted done and not fetched. This comes
+        // before the URL is parsed, so a file placed without one (a loader installer's library)
+        // passes too.
+        if (await VerifyAsync(target, item, ct))
+        {
+            onBytes?.Invoke(item.Size ?? 0);
+            return;
+        }
         // A malformed URL throws here, outside the retry loop, and is never retried.
         var uri = new Uri(item.Url);
 
         var session = DownloadSession.Current;
-        HostStats? host = session?.For(uri);
+        HostStats? host = session?.Host(uri);
         // Only files with a known size count toward the session's tracked bytes.
         bool tracked = item.Size is not null;
         // Bytes this attempt has reported, so a retry can take them back.
@@ -70,7 +78,7 @@ public sealed partial class DownloadManager
         long sessionDone = 0;
 
         Exception? last = null;
-        for (int i = 1; i <= _opt.MaxRetries; i++)
+        for (int i = 1; i <= _opt.MaxAttempts; i++)
         {
             ct.ThrowIfCancellationRequested();
             long resumedAt = 0;
@@ -111,17 +119,17 @@ public sealed partial class DownloadManager
                     throw new IntegrityException("Hash mismatch for " + item.RelativePath);
                 }
                 File.Move(part, target, overwrite: true);
-                session?.FileDone(item.RelativePath);
+                session?.OnFileDone(host, session.IsPlanned(target));
                 return;
             }
-            catch (Exception ex) when (IsRetryable(ex) && i < _opt.MaxRetries)
+            catch (Exception ex) when (IsRetryable(ex) && i < _opt.MaxAttempts)
             {
                 // Only earlier attempts land here. The final attempt's exception, and any
                 // non-retryable one, reaches the caller unchanged.
                 last = ex;
                 TimeSpan delay = RetryDelay(i, (ex as RetryAfterException)?.RetryAfter);
-                _opt.Log?.Invoke($"retry {i}/{_opt.MaxRetries} {item.RelativePath} [{uri.Host}]: {Describe(ex)}; waiting {delay.TotalSeconds:0.0}s");
-                session?.Note($"Retry {i} of {_opt.MaxRetries} · {item.RelativePath} [{uri.Host}] ({Describe(ex)}, waiting {delay.TotalSeconds:0.0}s)");
+                _opt.Log?.Invoke($"retry {i}/{_opt.MaxAttempts} {item.RelativePath} [{uri.Host}]: {Describe(ex)}; waiting {delay.TotalSeconds:0.0}s");
+                if (host is not null) session?.OnRetry(host);
                 // The next attempt reports its resumed offset again.
                 onBytes?.Invoke(-reported);
                 reported = 0;
@@ -131,7 +139,7 @@ public sealed partial class DownloadManager
             }
         }
 
-        // Reached only when MaxRetries is below one, because the final attempt's exception
+        // Reached only when MaxAttempts is below one, because the final attempt's exception
         // propagates out of the loop.
         throw new IOException($"Download failed ({item.RelativePath}): {last?.Message}");
     }
@@ -153,6 +161,13 @@ public sealed partial class DownloadManager
 
     private sealed partial class RetryAfterException : HttpRequestException
     {
+        public RetryAfterException(HttpStatusCode status, TimeSpan retryAfter)
+            : base($"HTTP {(int)status}, retry after {retryAfter.TotalSeconds:0}s", null, status)
+        {
+            Status = status;
+            RetryAfter = retryAfter;
+        }
+
         public HttpStatusCode Status { get; }
         public TimeSpan RetryAfter { get; }
     }

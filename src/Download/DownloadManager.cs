@@ -30,6 +30,8 @@ public sealed class DownloadOptions
     public TimeSpan MaxDelay { get; init; } = TimeSpan.FromSeconds(30);
     /// <summary>Per-read idle deadline.</summary>
     public TimeSpan StallTimeout { get; init; } = TimeSpan.FromSeconds(45);
+    /// <summary>Receives a line for each retry; null logs nothing.</summary>
+    public Action<string>? Log { get; init; }
     /// <summary>Injected randomness for jittered backoff.</summary>
     public Func<double>? Random { get; init; }
 

@@ -7,9 +7,17 @@ namespace VelriVio.Launcher.Core.Integrity;
 /// <summary>A single candidate failed the barrier check.</summary>
 public sealed record TamperFinding(string Path, TamperKind Kind);
 
+/// <summary>What is wrong with a file: absent, changed, or not in the build at all.</summary>
+public enum TamperKind { Missing, Modified, Unknown }
+
 /// <summary>Raised by EnsureCleanAsync when anything is off.</summary>
 public sealed class TamperException : LauncherException
 {
+    public TamperException(IReadOnlyList<TamperFinding> findings) : base(Describe(findings))
+    {
+        Findings = findings;
+    }
+
     public IReadOnlyList<TamperFinding> Findings { get; }
 
     private static string Describe(IReadOnlyList<TamperFinding> f)

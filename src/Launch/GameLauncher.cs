@@ -55,7 +55,7 @@ public static class GameLauncher
             // Reported to the caller as a failure to start Java.
             lock (gate) log.Dispose();
             proc.Dispose();
-            throw new JavaStartException(cmd.JavaPath, ex);
+            throw new JavaStartException("Java could not be started: " + ex.Message, cmd.JavaPath);
         }
         // Reading can begin only after Start. The redirected pipes must be drained so the child
         // does not block on a full buffer.

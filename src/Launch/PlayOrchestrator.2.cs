@@ -296,7 +296,7 @@ public sealed class PlayOrchestrator
             .ToString(System.Globalization.CultureInfo.InvariantCulture);
         Telemetry.Track(() => LauncherEvents.JavaResolve(
             customJava ? "custom" : "downloaded", File.Exists(java),
-            version: customJava ? null : javaVersion));
+            javaVersion: customJava ? null : javaVersion, durationMs: null));
         var command = ArgumentBuilder.Build(install.Version, java, env, _platform);
 
         // The client files are checked once more right before launch.
@@ -318,7 +318,7 @@ public sealed class PlayOrchestrator
         DiagProfile.AddEnvironment(DiagProfile.Active(_settings.DiagProfile), launchEnv);
         var started = GameLauncher.Start(command, launchEnv);
         Telemetry.Track(() => LauncherEvents.GameStart(server.Slug, _settings.RamMb, "default",
-            version: customJava ? null : javaVersion));
+            javaVersion: customJava ? null : javaVersion));
         return started;
     }
 
@@ -525,7 +525,7 @@ public sealed class PlayOrchestrator
 
                 session.EnterStage(StageFiles);
                 await _downloads.DownloadAllAsync(
-                    clientFiles.Where(f => !ClientModInstaller.IsClientMod(f)).Select(ToItem), gameDir,
+                    clientFiles.Where(f => !ClientModInstaller.IsClientMod(f)).Select(ToItem).ToList(), gameDir,
                     ct: ct);
 
                 (earlyWindow, earlyWindowSkip) = await new EarlyWindow(_downloads).InstallWithReasonAsync(

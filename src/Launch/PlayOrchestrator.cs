@@ -32,4 +32,4 @@ public sealed class ConfirmedLicense
 }
 
 /// <summary>One observable pipeline step; the <see cref="Transfer"/> snapshot is the current file download, if any.</summary>
-public sealed record PlayProgress(string Stage, double? Fraction, TransferSnapshot? Transfer = null);
+public sealed record PlayProgress(string Stage, double? Fraction = null, TransferSnapshot? Transfer = null);

@@ -73,7 +73,7 @@ public sealed class FirstRunSizeEstimator
         bool loaderOwnsJava = string.Equals(loader?.Trim(), "neoforge", StringComparison.OrdinalIgnoreCase);
         long client = Missing("client");
         // This applies only when some of the client is missing. For example, a 30 MB client with
-        // 10 MB missing gives Client 10 MB and LoaderRedo 30 MB.
+        // 10 MB missing gives Client 10 MB and ExtraDisk 30 MB.
         long java = loaderOwnsJava && client > 0
             ? list.Where(x => x.Stage == "client").Sum(x => x.TotalBytes)
             : 0L;
@@ -81,11 +81,11 @@ public sealed class FirstRunSizeEstimator
         return new FirstRunSize(
             Client: client,
             Java: Missing("java"),
-            Loader: Missing("libraries"),
+            Libraries: Missing("libraries"),
             Assets: Missing("assets"),
             World: Math.Max(0L, worldMissing),
-            LoaderRedo: java,
+            ExtraDisk: java,
             Files: list.Sum(x => Math.Max(0, x.MissingFiles)) + Math.Max(0, worldFiles),
-            LooksRight: !loaderOwnsJava);
+            LoaderLibrariesKnown: !loaderOwnsJava);
     }
 }

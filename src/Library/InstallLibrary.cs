@@ -31,8 +31,8 @@ public static class InstallLibrary
         {
             if (!string.IsNullOrEmpty(dir))
             {
-                // The key is the sanitized game dir, and lookups ignore case.
-                owners.TryAdd(InstanceFolder(dir), serverId);
+                // The key is the game dir's folder name, and lookups ignore case.
+                owners.TryAdd(Path.GetFileName(Path.TrimEndingDirectorySeparator(dir)), serverId);
             }
         }
 

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -167,7 +168,7 @@ public sealed class MinecraftInstaller
         var plan = await PlanAsync(spec, sharedRoot, ct);
         // Every stage's items are registered with the session before the first download starts.
         if (DownloadSession.Current is { } session)
-            foreach (var stage in plan.Downloads) session.Plan(stage.Items, stage.BaseDir);
+            foreach (var download in plan.Downloads) session.Plan(download.Items, download.BaseDir);
         var vanilla = plan.Vanilla;
         var version = plan.Version;
         var librariesDir = Path.Combine(sharedRoot, StageLibraries);

@@ -1,5 +1,4 @@
 using VelriVio.Launcher.Core.Download;
-using VelriVio.Launcher.Core.Files;
 
 namespace VelriVio.Launcher.Core.Minecraft;
 

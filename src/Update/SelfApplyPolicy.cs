@@ -227,3 +227,12 @@ public static class SelfApplyPolicy
         }
     }
 }
+
+/// <summary>Where a macOS bundle sits, as <see cref="SelfApplyPolicy.ClassifyMac"/> sees it.</summary>
+public enum MacInstallKind { Writable, Downloads, Translocated, ReadOnlyVolume, ParentNotWritable, VolumeAccessDenied }
+
+/// <summary>How a staged update gets written into the install folder.</summary>
+public enum ApplyRoute { Unprivileged, AdminOnFailure, AdminDialog, MoveFirst, Elevate, NotPossible }
+
+/// <summary>The one update banner the settings page shows.</summary>
+public enum UpdateBanner { None, Ready, Manual, MoveRequired, MoveSuggested, VolumePending, AdminDeclined, RolledBack }

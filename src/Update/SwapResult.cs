@@ -9,3 +9,6 @@ public sealed record SwapResult(
     string Message = null,
     string BackupTag = null,
     IReadOnlyList<string> Files = null);
+
+/// <summary>What <see cref="UpdateSwap.Apply"/> did with the staged update.</summary>
+public enum SwapStatus { NothingPending, Applied, Rejected, Failed }

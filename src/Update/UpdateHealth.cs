@@ -205,3 +205,6 @@ public static class UpdateHealth
     /// </summary>
     private static void TryDelete(string f) { try { if (File.Exists(f)) File.Delete(f); } catch { } }
 }
+
+/// <summary>What <see cref="UpdateHealth.OnStart"/> tells the host to do.</summary>
+public enum StartupHealth { NoMarker, Stale, Healthy, Unconfirmed, RollBack }

@@ -180,7 +180,7 @@ public static class UpdateSwap
             // backups stay in installDir for Rollback until CleanupOld removes them.
             Discard(updatesRoot, pending);
             return new SwapResult(SwapStatus.Applied, pending.Version, BackupTag: stamp,
-                AppliedFiles: pending.Files.Select(f => f.Path).ToList());
+                Files: pending.Files.Select(f => f.Path).ToList());
         }
         // rev: a traversal or a symlink in the staged set is a broken package,
         // not a file operation; do not keep asking on every start.
