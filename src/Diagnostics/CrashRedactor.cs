@@ -184,8 +184,8 @@ public static partial class CrashRedactor
 
     /// <summary>
     /// The longest prefix (<c>fromEnd</c>: suffix) of <paramref name="s"/> whose UTF-8 size fits
-    /// <paramref name="bytes"/>, found by binary search on length. A surrogate at the cut end
-    /// is dropped so no half pair is returned.
+    /// <paramref name="bytes"/>, found by binary search on length. A pair split by the cut loses
+    /// its remaining half, so no half pair is returned.
     /// </summary>
     private static string TakeBytes(string s, int bytes, bool fromEnd)
     {
@@ -205,7 +205,7 @@ public static partial class CrashRedactor
             if (System.Text.Encoding.UTF8.GetByteCount(cand) <= bytes) lo = mid; else hi = mid - 1;
         }
         var cut = fromEnd ? s[^lo..] : s[..lo];
-        if (cut.Length > 0 && char.IsSurrogate(fromEnd ? cut[0] : cut[^1]))
+        if (cut.Length > 0 && (fromEnd ? char.IsLowSurrogate(cut[0]) : char.IsHighSurrogate(cut[^1])))
             cut = fromEnd ? cut[1..] : cut[..^1];
         return cut;
     }
