@@ -126,7 +126,7 @@ public sealed class MicrosoftAuthService
             {
                 LauncherLog.Warn("Microsoft: launch check: no Java profile on this account (HTTP 404)");
                 DropMinecraftSession();
-                throw new MinecraftNotOwnedException();
+                throw new MinecraftNoProfileException();
             }
             if ((int)profResp.StatusCode >= 500)
                 throw new MicrosoftUnavailableException((int)profResp.StatusCode);

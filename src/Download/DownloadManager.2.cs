@@ -68,6 +68,8 @@ public sealed partial class DownloadManager
         }
         // A malformed URL throws here, outside the retry loop, and is never retried.
         var uri = new Uri(item.Url);
+        // A nested target (libraries/org/..., bin/java) gets its folder before the part file opens.
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
         var session = DownloadSession.Current;
         HostStats? host = session?.Host(uri);

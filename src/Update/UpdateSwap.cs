@@ -152,13 +152,14 @@ public static class UpdateSwap
         PendingUpdate pending;
         try
         {
-            // A rejection inside Validate has already removed the marker and the staged folder. An
-            // IO failure leaves both in place for the next start.
+            // The version is read before validation, because a rejection inside Validate removes the
+            // marker and the staged folder. An IO failure leaves both in place for the next start.
+            var version = Read(updatesRoot)?.Version;
             var v = Validate(updatesRoot, currentVersion, out var rejected);
             if (v is null)
                 return rejected is null
                     ? new SwapResult(SwapStatus.NothingPending)
-                    : new SwapResult(SwapStatus.Rejected, Read(updatesRoot)?.Version, Message: rejected);
+                    : new SwapResult(SwapStatus.Rejected, version, Message: rejected);
             pending = v;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
