@@ -4,10 +4,12 @@ using VelriVio.StandIn;
 namespace VelriVio.Launcher.Core.Tests;
 
 /// <summary>Job M1 against the Microsoft / Xbox / Minecraft stand-in.</summary>
-public sealed class MicrosoftAuthTests(StandInFixture fx) : IClassFixture<StandInFixture>
+public sealed class MicrosoftAuthTests(StandInFixture fx) : IClassFixture<StandInFixture>, IDisposable
 {
     readonly HttpClient _http = new();
     MicrosoftServices Ms => fx.Server.Microsoft;
+
+    public void Dispose() => _http.Dispose();
 
     [Fact]
     public async Task M1_device_code_to_stored_session_silent_restart_and_licence_check()
@@ -34,7 +36,7 @@ public sealed class MicrosoftAuthTests(StandInFixture fx) : IClassFixture<StandI
         (player, polls) = ("steve", 0);
         shown = await auth.StartDeviceCodeAsync();
         var session = await auth.CompleteDeviceCodeAsync(shown);
-        Assert.Equal(MicrosoftServices.Accounts.Single(a => a.Login == "steve") with { }, new MicrosoftAccount("steve", session.Uuid, session.Username));
+        Assert.Equal(MicrosoftServices.Accounts.Single(a => a.Login == "steve"), new MicrosoftAccount("steve", session.Uuid, session.Username));
 
         // A restart reuses the stored session; without it, the stored refresh token rebuilds the chain silently.
         var restarted = new MicrosoftAuthService(_http, secrets, Ms.Endpoints);
