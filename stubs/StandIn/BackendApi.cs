@@ -417,18 +417,18 @@ public sealed class BackendApi
     private static string? Device(HttpContext ctx) =>
         ctx.Request.Headers["X-UC-Device"].ToString() is { Length: > 0 } d ? d : null;
 
-    private static IResult Unauthorized(HttpContext ctx) =>
+    internal static IResult Unauthorized(HttpContext ctx) =>
         Problem(ctx, 401, "unauthorized", "A valid access token is required.");
 
     private static IResult Ok(object value, int status = 200) => Results.Json(value, Json.Options, statusCode: status);
 
-    private static async Task<T?> Read<T>(HttpContext ctx)
+    internal static async Task<T?> Read<T>(HttpContext ctx)
     {
         try { return await ctx.Request.ReadFromJsonAsync<T>(Json.Options); }
         catch (Exception e) when (e is JsonException or InvalidOperationException) { return default; }
     }
 
-    private static string Token() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24));
+    internal static string Token() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24));
 
     private TokenPair Issue(string accountId, string? device)
     {

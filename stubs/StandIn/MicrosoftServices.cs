@@ -45,16 +45,23 @@ public sealed class MicrosoftServices(StandInServer server)
     private readonly HashSet<string> _owners = [];
 
     /// <summary>The library's endpoint settings pointed at this stand-in.</summary>
-    public MicrosoftAuthEndpoints Endpoints => new()
+    public MicrosoftAuthEndpoints Endpoints => EndpointsAt(server.BaseUri);
+
+    /// <summary>The library's endpoint settings pointed at a stand-in listening at <paramref name="baseUri"/>.</summary>
+    public static MicrosoftAuthEndpoints EndpointsAt(Uri baseUri)
     {
-        DeviceCode = Url("ms/devicecode"),
-        Token = Url("ms/token"),
-        XboxUser = Url("xbl/user/authenticate"),
-        Xsts = Url("xsts/authorize"),
-        MinecraftLogin = Url("mc/authentication/login_with_xbox"),
-        Entitlements = Url("mc/entitlements/mcstore"),
-        Profile = Url("mc/minecraft/profile"),
-    };
+        string Url(string path) => new Uri(baseUri, path).ToString();
+        return new()
+        {
+            DeviceCode = Url("ms/devicecode"),
+            Token = Url("ms/token"),
+            XboxUser = Url("xbl/user/authenticate"),
+            Xsts = Url("xsts/authorize"),
+            MinecraftLogin = Url("mc/authentication/login_with_xbox"),
+            Entitlements = Url("mc/entitlements/mcstore"),
+            Profile = Url("mc/minecraft/profile"),
+        };
+    }
 
     /// <summary>Tests only, in-process: the account with this login, profile name or profile uuid owns the game
     /// from now on.</summary>
@@ -86,7 +93,7 @@ public sealed class MicrosoftServices(StandInServer server)
             var deviceCode = Token();
             var userCode = string.Concat(Enumerable.Range(0, 8).Select(_ => "BCDFGHJKLMNPQRSTVWXZ"[RandomNumberGenerator.GetInt32(20)]));
             lock (_gate) _grants[deviceCode] = new DeviceGrant(userCode, form["client_id"]!);
-            var uri = Url("ms/link");
+            var uri = new Uri(server.BaseUri, "ms/link").ToString();
             return Json(new
             {
                 user_code = userCode, device_code = deviceCode, verification_uri = uri, expires_in = 900, interval = 5,
@@ -176,8 +183,6 @@ public sealed class MicrosoftServices(StandInServer server)
     }
 
     // ---- helpers
-
-    private string Url(string path) => new Uri(server.BaseUri, path).ToString();
 
     private static string Token() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 

@@ -1,5 +1,4 @@
 using VelriVio.Launcher.Core.Backend;
-using VelriVio.Launcher.Core.Diagnostics;
 using VelriVio.Launcher.Core.Launch;
 using VelriVio.Launcher.Core.Minecraft;
 using VelriVio.Launcher.Core.Mods;
@@ -8,20 +7,13 @@ namespace VelriVio.Launcher.Core.Tests;
 
 /// <summary>The rules P1 rests on: launch arguments, which manifest files reach the client, the
 /// early-window pick and the game-folder defaults.</summary>
-[Collection("t2 process-wide state")]
 public sealed class PlayRuleTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("vv-rules-").FullName;
 
     static readonly MinecraftRuntimeProfile Neo = new("minecraft", 1, "1.21.1", "neoforge", "21.1.77", 21);
 
-    public PlayRuleTests() => LauncherLog.Configure(Path.Combine(_dir, "logs"));
-
-    public void Dispose()
-    {
-        LauncherLog.Configure(null);
-        Directory.Delete(_dir, true);
-    }
+    public void Dispose() => Directory.Delete(_dir, true);
 
     static Argument Arg(string value, params Rule[] rules) => new([value], [.. rules]);
 
