@@ -10,14 +10,7 @@ namespace VelriVio.Launcher.Core.Analytics;
 /// </summary>
 public sealed class AnalyticsQueue
 {
-    /// <summary>
-    /// The client never trims the queue, so it stops growing here: beyond this many events the
-    /// oldest are dropped (a launcher offline for weeks keeps only its latest events).
-    /// </summary>
-    public const int MaxEvents = 5000;
-
     private readonly object _gate = new();
-    private readonly object _saveGate = new();
     private readonly List<AnalyticsEnvelope> _items = [];
 
     /// <summary>
@@ -30,7 +23,7 @@ public sealed class AnalyticsQueue
         try
         {
             var saved = JsonSerializer.Deserialize<List<AnalyticsEnvelope>>(File.ReadAllBytes(path), AnalyticsEnvelope.Json);
-            if (saved is not null) _items.AddRange(saved.TakeLast(MaxEvents));
+            if (saved is not null) _items.AddRange(saved);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -40,11 +33,7 @@ public sealed class AnalyticsQueue
 
     public void Enqueue(AnalyticsEnvelope e)
     {
-        lock (_gate)
-        {
-            _items.Add(e);
-            if (_items.Count > MaxEvents) _items.RemoveRange(0, _items.Count - MaxEvents);
-        }
+        lock (_gate) _items.Add(e);
     }
 
     /// <summary>Removes every envelope that matches; returns how many went.</summary>
@@ -77,15 +66,13 @@ public sealed class AnalyticsQueue
     public void Save(string path)
     {
         // One save at a time, because two would share the temporary file.
-        lock (_saveGate)
+        lock (_gate)
         {
-            byte[] json;
-            lock (_gate) json = JsonSerializer.SerializeToUtf8Bytes(_items, AnalyticsEnvelope.Json);
             try
             {
                 if (Path.GetDirectoryName(Path.GetFullPath(path)) is { } dir) Directory.CreateDirectory(dir);
                 var tmp = path + ".tmp";
-                File.WriteAllBytes(tmp, json);
+                File.WriteAllBytes(tmp, JsonSerializer.SerializeToUtf8Bytes(_items, AnalyticsEnvelope.Json));
                 File.Move(tmp, path, overwrite: true);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -38,12 +38,8 @@ public sealed class ClientModInstaller(DownloadManager downloads)
         CancellationToken ct)
     {
         if (mods.Count == 0) return;
-        var missing = new List<DownloadItem>();
-        foreach (var item in mods.Select(CacheItem).DistinctBy(i => i.RelativePath))
-            // The cache is re-hashed on every install, so a damaged cached jar is fetched again.
-            if (!await DownloadManager.VerifyAsync(PathSafety.ResolveUnder(cacheDir, item.RelativePath), item, ct))
-                missing.Add(item);
-        await downloads.DownloadAllAsync(missing, cacheDir, ct: ct);
+        // A cached jar that still verifies is kept; a missing or damaged one is fetched again.
+        await downloads.DownloadAllAsync(mods.Select(CacheItem).DistinctBy(i => i.RelativePath).ToList(), cacheDir, ct: ct);
 
         foreach (var mod in mods)
         {
