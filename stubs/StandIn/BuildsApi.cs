@@ -5,7 +5,6 @@
 // id there has replaced the build (the old id then answers 404), and World.Maintenance puts a world into
 // maintenance.
 using System.Collections.Concurrent;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -132,18 +131,6 @@ public sealed class BuildsApi(StandInServer server)
             [.. b.Files.Select(f => f.Entry with { Url = new Uri(server.BaseUri, $"files/{b.Id}/{f.Entry.Path}").ToString() })]);
     }
 
-    /// <summary>A real jar (zip) with a manifest and one text entry, fixed timestamps so equal text gives equal bytes.</summary>
-    private static byte[] Jar(string text)
-    {
-        using var ms = new MemoryStream();
-        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, leaveOpen: true))
-            foreach (var (name, content) in new[] { ("META-INF/MANIFEST.MF", "Manifest-Version: 1.0\r\n\r\n"), ("velrivio.txt", text + "\n") })
-            {
-                var entry = zip.CreateEntry(name);
-                entry.LastWriteTime = new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
-                using var s = entry.Open();
-                s.Write(Encoding.UTF8.GetBytes(content));
-            }
-        return ms.ToArray();
-    }
+    /// <summary>A real jar with one text entry; equal text gives equal bytes.</summary>
+    private static byte[] Jar(string text) => ContentBuilder.Jar(null, ("velrivio.txt", Encoding.UTF8.GetBytes(text + "\n")));
 }

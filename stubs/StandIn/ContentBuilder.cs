@@ -246,7 +246,7 @@ internal static class ContentBuilder
 
     /// <summary>A jar (zip) with a manifest naming <paramref name="mainClass"/>, if any; fixed timestamps keep the
     /// bytes the same from run to run.</summary>
-    static byte[] Jar(string? mainClass, params (string Name, byte[] Bytes)[] entries)
+    internal static byte[] Jar(string? mainClass, params (string Name, byte[] Bytes)[] entries)
     {
         using var stream = new MemoryStream();
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen: true))
