@@ -139,6 +139,12 @@ public sealed partial class DownloadManager
                 // then throws at once and ends the download.
                 await Task.Delay(delay, ct);
             }
+            catch (Exception) when (host is not null && !ct.IsCancellationRequested)
+            {
+                // The last attempt, or an error that is not retried, fails the file on its host.
+                session!.OnFailure(host);
+                throw;
+            }
         }
 
         // Reached only when MaxAttempts is below one, because the final attempt's exception
@@ -217,6 +223,7 @@ public sealed partial class DownloadManager
 
         // Begin and End stay paired through the finally. The early return above never calls Begin.
         host?.Begin();
+        if (host is not null) Interlocked.Increment(ref host.Requests);
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, uri);

@@ -33,22 +33,22 @@ public static class GameLauncher
         // AutoFlush plus FileShare.Read let the log be read while the game runs.
         var log = new StreamWriter(new FileStream(logPath, fsOptions)) { AutoFlush = true };
         var gate = new object();
+        // Each stream ends with a null line. The log closes when both have ended, so the lines
+        // the game printed last are written even when they arrive after Exited.
+        int open = 2;
         void write(string? line)
         {
-            if (line is null) return;
             // The gate serializes the stdout and stderr callbacks, which can run on different
-            // threads, with the dispose in Exited.
+            // threads, with the dispose.
             lock (gate)
             {
+                if (line is null) { if (--open == 0) log.Dispose(); return; }
                 try { log.WriteLine(line); }
-                catch (ObjectDisposedException) { /* Exited already closed the sink */ }
+                catch (ObjectDisposedException) { /* a failed start already closed the sink */ }
             }
         }
         proc.OutputDataReceived += (_, e) => write(e.Data);
         proc.ErrorDataReceived += (_, e) => write(e.Data);
-        // Output lines delivered after this point hit the disposed writer and are dropped by
-        // write.
-        proc.Exited += (_, _) => { lock (gate) log.Dispose(); };
         try { proc.Start(); }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or System.InvalidOperationException or IOException)
         {

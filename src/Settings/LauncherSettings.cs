@@ -69,7 +69,7 @@ public sealed class LauncherSettings
     /// The launcher's data directory under the user's application data.
     /// </summary>
     public static string AppDataDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelriVio");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "VelriVio");
 
     public static string DefaultInstallPath() => Path.Combine(AppDataDir, "game");
 

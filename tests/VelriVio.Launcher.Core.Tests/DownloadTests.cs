@@ -66,7 +66,12 @@ public sealed class DownloadTests(StandInFixture fx) : IClassFixture<StandInFixt
 
         await Assert.ThrowsAsync<IntegrityException>(() => manager.DownloadAllAsync([_b, _a with { Sha1 = null }], _dir));
         Assert.Empty(_faults.Requests);
-        await Assert.ThrowsAsync<IntegrityException>(() => manager.DownloadAllAsync([wrong], _dir));
+        using (var session = DownloadSession.Begin("test"))
+        {
+            await Assert.ThrowsAsync<IntegrityException>(() => manager.DownloadAllAsync([wrong], _dir));
+            var host = Assert.Single(session.Hosts);
+            Assert.Equal((2, 1, 1), (host.Requests, host.Retries, host.Failures));
+        }
         Assert.Equal(2, _faults.Requests.Count);
         Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "jars")));
     }

@@ -99,6 +99,14 @@ public sealed class PlayTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task P1_the_game_log_keeps_every_line_a_short_lived_game_prints()
+    {
+        using var game = GameLauncher.Start(new LaunchCommand("sh", ["-c", "seq 3000; seq 3000 >&2"], _dir));
+        await game.WaitForExitAsync();
+        Assert.Equal(6000, File.ReadAllLines(Path.Combine(_dir, "launcher-game.log")).Length);
+    }
+
+    [Fact]
     public async Task P1_stops_before_any_download_for_a_profile_without_the_game_or_linked_to_another_account()
     {
         var l = await LauncherAsync("alice");

@@ -27,8 +27,13 @@ public sealed class SettingsTests : IDisposable
     public void Load_creates_then_keeps_install_id_writes_back_language_and_applies_pin_policy()
     {
         var before = Environment.GetEnvironmentVariable(LauncherSettings.AllowCustomPinsEnv);
+        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         try
         {
+            // A new account has no config folder yet: the data folder is still made under it, not in the working folder.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "new-account"));
+            Assert.Equal(Path.Combine(_dir, "new-account", "VelriVio"), LauncherSettings.AppDataDir);
+
             Environment.SetEnvironmentVariable(LauncherSettings.AllowCustomPinsEnv, null);
             var first = LauncherSettings.Load(SettingsFile, Resolve);
             Assert.True(first.FirstRun);
@@ -60,6 +65,7 @@ public sealed class SettingsTests : IDisposable
         finally
         {
             Environment.SetEnvironmentVariable(LauncherSettings.AllowCustomPinsEnv, before);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         }
     }
 
