@@ -39,7 +39,7 @@ public sealed class BackendApi
     private readonly Dictionary<string, RecallRedeemResult> _recallReplies = [];
     private readonly HashSet<string> _recalled = [];
 
-    public BackendApi(StandInServer server)
+    public BackendApi()
     {
         var bob = Account("bob");
         var alex = MicrosoftServices.Accounts.Single(a => a.Login == "alex");
@@ -77,6 +77,9 @@ public sealed class BackendApi
 
     /// <summary>The service-wide maintenance switch <c>launcher/status</c> reports (off).</summary>
     public LauncherMaintenance Maintenance { get; set; } = new(false, null, null, null);
+
+    /// <summary>The api, auth and downloads states <c>launcher/status</c> reports (all up).</summary>
+    public (string Api, string Auth, string Downloads) Services { get; set; } = ("up", "up", "up");
 
     /// <summary>The account signed in at the website, i.e. the one the sign-in page hands a code for.</summary>
     public string SiteLogin { get; set; } = "alice";
@@ -268,7 +271,7 @@ public sealed class BackendApi
         });
         api.MapGet("servers/status", () => Ok(new ServerStatusResponse(Worlds.Sum(w => w.Players),
             [.. Worlds.Select(w => new ServerStatusItem(w.Slug, w.Name, !w.Maintenance, w.Players, $"{w.Host}:{w.Port}", w.State))])));
-        api.MapGet("launcher/status", () => Ok(new LauncherServiceStatus(DateTimeOffset.UtcNow, "up", "up", "up",
+        api.MapGet("launcher/status", () => Ok(new LauncherServiceStatus(DateTimeOffset.UtcNow, Services.Api, Services.Auth, Services.Downloads,
             [.. Worlds.Select(w => new LauncherStatusServer(w.Id, w.Slug, w.Slug, w.State, w.Players))], Maintenance)));
     }
 

@@ -63,7 +63,8 @@ public sealed class BuildsApi(StandInServer server)
             if (server.Backend.AccountOf(ctx.Request) is not { } account) return BackendApi.Unauthorized(ctx);
             if (body is null || !Guid.TryParse(body.Uuid, out var uuid) || string.IsNullOrWhiteSpace(body.Name))
                 return BackendApi.Problem(ctx, 400, "invalid-minecraft-link", "uuid and name are required.");
-            // A token proves the profile: Minecraft services must know it and name the same uuid.
+            // A token proves the profile: Minecraft services must know it and name the same uuid. The link's
+            // ownership is verified when that profile also owns the game.
             var verified = false;
             if (body.MinecraftAccessToken is { } token)
             {
@@ -71,7 +72,7 @@ public sealed class BuildsApi(StandInServer server)
                     return BackendApi.Problem(ctx, 403, "minecraft-token-invalid", "Minecraft services rejected the token.");
                 if (Guid.Parse(profile.Uuid) != uuid)
                     return BackendApi.Problem(ctx, 400, "minecraft-profile-mismatch", "The token belongs to another profile.");
-                verified = true;
+                verified = server.Microsoft.Owns(token);
             }
             var links = server.Backend.Links;
             lock (_gate)

@@ -83,6 +83,12 @@ public sealed class MicrosoftServices(StandInServer server)
     public (string Uuid, string Name)? ProfileOf(string minecraftAccessToken) =>
         Holder("mc", minecraftAccessToken) is { ProfileUuid: { } uuid, ProfileName: { } name } ? (uuid, name) : null;
 
+    /// <summary>Whether the account behind a Minecraft access token owns the game (see <see cref="MarkOwner"/>).</summary>
+    public bool Owns(string minecraftAccessToken)
+    {
+        lock (_gate) return Holder("mc", minecraftAccessToken) is { } account && _owners.Contains(account.Login);
+    }
+
     public void Map(WebApplication app)
     {
         app.MapPost("/ms/devicecode", async (HttpContext ctx) =>

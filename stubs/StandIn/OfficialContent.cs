@@ -3,7 +3,7 @@
 // /<host>/<path>; ContentBuilder generates the files, OfficialHostRouter sends the launcher's https requests here.
 namespace VelriVio.StandIn;
 
-public sealed class OfficialContent(StandInServer server)
+public sealed class OfficialContent
 {
     public const string MinecraftVersion = "1.21.1";
     public const string FabricLoaderVersion = "0.16.5";

@@ -10,9 +10,9 @@ public sealed class StandInServer : IAsyncDisposable
 {
     private StandInServer()
     {
-        Backend = new BackendApi(this);
+        Backend = new BackendApi();
         Microsoft = new MicrosoftServices(this);
-        Content = new OfficialContent(this);
+        Content = new OfficialContent();
         Builds = new BuildsApi(this);
         Updates = new UpdatesApi(this);
     }

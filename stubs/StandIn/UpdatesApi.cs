@@ -29,14 +29,11 @@ public sealed class UpdatesApi(StandInServer server)
     private long _serial = 1;
     private string _issuedAt = DateTimeOffset.UtcNow.ToString("O");
 
-    /// <summary>The version the feed offers now (1.1.0, build 110, until a test calls <see cref="Offer"/>).</summary>
-    public string Version => _package.Version;
-
     /// <summary>The feed's URL on this stand-in, for the launcher's UpdateFeedUrl.</summary>
     public Uri FeedUrl => new(server.BaseUri, "downloads/latest.json");
 
-    /// <summary>Offers <paramref name="version"/> with build number <paramref name="build"/> from now on, packed as a
-    /// fresh zip.</summary>
+    /// <summary>Offers <paramref name="version"/> with build number <paramref name="build"/> from now on (until
+    /// then 1.1.0, build 110), packed as a fresh zip.</summary>
     public void Offer(string version, long build) => _package = Pack(version, build);
 
     /// <summary>Revokes a package hash: the revocation document gets it under the next serial.</summary>
@@ -66,13 +63,9 @@ public sealed class UpdatesApi(StandInServer server)
             _package is var p && file == p.FileName
                 ? Results.Bytes(p.Zip, "application/zip", enableRangeProcessing: true)
                 : Results.NotFound());
-        app.MapGet("/api/v1/launcher/updates/{channel}", (string channel) => channel == Channel
+        app.MapGet("/api/v1/launcher/updates/{channel}", (HttpContext ctx, string channel) => channel == Channel
             ? Results.Json(UpdateDocument(), Json.Options)
-            : Results.Json(new
-            {
-                type = "urn:velrivio:problem:not-found", title = "Not found", status = 404,
-                detail = "No update channel " + channel, correlationId = Guid.NewGuid().ToString("N"),
-            }, Json.Options, "application/problem+json", 404));
+            : BackendApi.Problem(ctx, 404, "not-found", "No update channel " + channel));
         app.MapGet("/api/v1/launcher/revocations", () =>
         {
             RevocationDocument doc;

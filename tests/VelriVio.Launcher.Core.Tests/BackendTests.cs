@@ -131,11 +131,18 @@ public sealed class BackendTests(StandInFixture fx) : IClassFixture<StandInFixtu
             Assert.Equal((ServiceNoticeKind.Maintenance, "Скоро повернемось"), (notice.Kind, notice.Message));
             Assert.True(ServiceHealth.IsServerMaintenance(status, world.Id));
             Assert.False(ServiceHealth.IsServerMaintenance(status, "srv-vanilla"));
+
+            // Out of maintenance, a degraded service is what the player is told.
+            Api.Maintenance = new LauncherMaintenance(false, null, null, null);
+            Api.Services = ("up", "up", "degraded");
+            notice = ServiceHealth.Evaluate(await client.GetLauncherStatusAsync(), null, "en", now)!;
+            Assert.Equal((ServiceNoticeKind.Degraded, false, true), (notice.Kind, notice.AuthDegraded, notice.DownloadsDegraded));
         }
         finally
         {
             world.Maintenance = false;
             Api.Maintenance = new LauncherMaintenance(false, null, null, null);
+            Api.Services = ("up", "up", "up");
         }
     }
 

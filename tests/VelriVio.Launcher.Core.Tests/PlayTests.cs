@@ -120,6 +120,12 @@ public sealed class PlayTests : IAsyncLifetime
         Assert.False(_s.Backend.Links.ContainsKey("acc-alice"));
         Assert.Empty(_s.Builds.Authorizations);
         Assert.False(Directory.Exists(Path.Combine(l.Install, "instances")));
+
+        // A profile proven by its token but without the game is linked unverified.
+        var steve = MicrosoftServices.Accounts.Single(a => a.Login == "steve");
+        var proven = new MinecraftSession(steve.ProfileName!, steve.ProfileUuid!, _s.Microsoft.IssueMinecraftToken("steve"), DateTimeOffset.UtcNow.AddHours(1));
+        var settled = await new MinecraftLinkStep(l.Backend, _ => Task.FromResult<MinecraftSession?>(null)).SettleAsync(await l.Backend.GetMeAsync(), proven, default);
+        Assert.Equal((steve.ProfileName, false), (settled.Link.Name, settled.Link.OwnershipVerified));
     }
 
     /// <summary>Signs in with Microsoft as the launcher's sign-in button does (the sign-in stays stored), then prepares
