@@ -36,10 +36,10 @@ public sealed class AnalyticsQueue
         lock (_gate) _items.Add(e);
     }
 
-    /// <summary>Removes every envelope that matches; returns how many went.</summary>
-    public int RemoveWhere(Func<AnalyticsEnvelope, bool> match)
+    /// <summary>Removes every envelope that matches.</summary>
+    public void RemoveWhere(Func<AnalyticsEnvelope, bool> match)
     {
-        lock (_gate) return _items.RemoveAll(e => match(e));
+        lock (_gate) _items.RemoveAll(e => match(e));
     }
 
     /// <summary>The oldest <paramref name="max"/> envelopes, left in the queue.</summary>

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using VelriVio.Launcher.Core.Download;
 
 namespace VelriVio.Launcher.Core.Analytics;
@@ -11,21 +12,19 @@ namespace VelriVio.Launcher.Core.Analytics;
 public sealed class DownloadTelemetry
 {
     /// <summary>The session reports every 200 ms; a sample is only wanted now and then.</summary>
-    public static readonly TimeSpan SampleEvery = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan SampleEvery = TimeSpan.FromSeconds(30);
 
     private readonly string _kind;
-    private readonly TimeProvider _time;
     private readonly long _created;
     private long _lastSample;
     private int _started;
     private int _ended;
 
     /// <param name="kind">The download kind as <see cref="LauncherEvents.DownloadStart"/> takes it, e.g. "game".</param>
-    public DownloadTelemetry(string kind, TimeProvider? time = null)
+    public DownloadTelemetry(string kind)
     {
         _kind = kind;
-        _time = time ?? TimeProvider.System;
-        _created = _time.GetTimestamp();
+        _created = Stopwatch.GetTimestamp();
     }
 
     /// <summary>The measured session; its counters fill the end event.</summary>
@@ -35,7 +34,7 @@ public sealed class DownloadTelemetry
     {
         // The final report of the disposing session comes after End and is not sampled.
         if (Volatile.Read(ref _ended) != 0) return;
-        var now = _time.GetTimestamp();
+        var now = Stopwatch.GetTimestamp();
         if (Interlocked.Exchange(ref _started, 1) == 0)
         {
             Interlocked.Exchange(ref _lastSample, now);
@@ -44,7 +43,7 @@ public sealed class DownloadTelemetry
         }
         var last = Interlocked.Read(ref _lastSample);
         // Only the worker that moves the mark sends the sample.
-        if (_time.GetElapsedTime(last, now) < SampleEvery
+        if (Stopwatch.GetElapsedTime(last, now) < SampleEvery
             || Interlocked.CompareExchange(ref _lastSample, now, last) != last)
             return;
         Telemetry.Track(() => LauncherEvents.DownloadProgressSample(
@@ -58,7 +57,7 @@ public sealed class DownloadTelemetry
     public void End(Exception? error, bool cancelled)
     {
         if (Interlocked.Exchange(ref _ended, 1) != 0) return;
-        var elapsed = _time.GetElapsedTime(_created);
+        var elapsed = Stopwatch.GetElapsedTime(_created);
         Telemetry.Track(() =>
         {
             var s = Session;

@@ -3,6 +3,7 @@ using System.Text.Json;
 using VelriVio.Launcher.Core.Auth;
 using VelriVio.Launcher.Core.Backend;
 using VelriVio.Launcher.Core.Download;
+using VelriVio.Launcher.Core.Launch;
 
 namespace VelriVio.Launcher.Core.Analytics;
 
@@ -53,7 +54,7 @@ public static class TelemetryErrors
         DownloadStalledException or TimeoutException or OperationCanceledException => "timeout",
         HttpRequestException or SocketException or HttpIOException => "network",
         UnauthorizedAccessException => "permission",
-        IOException io when Launch.PlayErrors.IsDiskFull(io) => "disk_full",
+        IOException io when PlayErrors.IsDiskFull(io) => "disk_full",
         _ => "unknown",
     };
 

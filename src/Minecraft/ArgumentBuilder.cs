@@ -30,7 +30,7 @@ public static partial class ArgumentBuilder
             raw.AddRange(Allowed(modern.Jvm, platform, features));
         else
             raw.AddRange(["-Djava.library.path=${natives_directory}", "-cp", "${classpath}"]);
-        raw.Add(version.MainClass ?? throw new InvalidDataException($"version {version.Id} has no mainClass"));
+        raw.Add(version.MainClass ?? throw new InvalidManifestException($"version {version.Id} has no mainClass"));
         if (version.Arguments is { } game)
             raw.AddRange(Allowed(game.Game, platform, features));
         else

@@ -6,18 +6,18 @@ namespace VelriVio.Launcher.Core.Minecraft;
 /// </summary>
 public sealed record LaunchContext
 {
-    public required string PlayerName { get; init; }
-    public required string PlayerUuid { get; init; }
-    public required string AccessToken { get; init; }
+    public string PlayerName { get; init; } = "";
+    public string PlayerUuid { get; init; } = "";
+    public string AccessToken { get; init; } = "";
     /// <summary>The instance folder; also the process working directory.</summary>
-    public required string GameDirectory { get; init; }
-    public required string AssetsRoot { get; init; }
-    public required string NativesDirectory { get; init; }
-    public required string LibraryDirectory { get; init; }
+    public string GameDirectory { get; init; } = "";
+    public string AssetsRoot { get; init; } = "";
+    public string NativesDirectory { get; init; } = "";
+    public string LibraryDirectory { get; init; } = "";
     /// <summary>Absolute jar paths, in classpath order.</summary>
-    public required IReadOnlyList<string> ClasspathEntries { get; init; }
+    public IReadOnlyList<string> ClasspathEntries { get; init; } = [];
     /// <summary>Maximum heap in MiB (<c>-Xmx</c>).</summary>
-    public required int RamMb { get; init; }
+    public int RamMb { get; init; }
     /// <summary>Server to join on start, <c>host</c> or <c>host:port</c>; null opens the title screen.</summary>
     public string? ServerAddress { get; init; }
     /// <summary>Window size; used only when both are set.</summary>

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using VelriVio.Launcher.Core.Analytics;
 using VelriVio.Launcher.Core.Auth;
@@ -274,11 +273,7 @@ public sealed class BackendTests(StandInFixture fx) : IClassFixture<StandInFixtu
             var upload = CrashReportBuilder.Build(session, info, "1.4.2", PlatformInfo.Current, auto: true);
 
             // Offline: the upload fails for now and the report waits in the outbox.
-            var dead = new TcpListener(IPAddress.Loopback, 0);
-            dead.Start();
-            var port = ((IPEndPoint)dead.LocalEndpoint).Port;
-            dead.Stop();
-            var offline = new BackendClient(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/v1/") },
+            var offline = new BackendClient(new HttpClient { BaseAddress = new Uri(StandInFixture.ClosedPort(), "api/v1/") },
                 new MemoryTokenStore { Tokens = new TokenPair("a", "r") });
             Assert.True(PendingCrashReports.IsRetryable((await Record.ExceptionAsync(() => offline.UploadCrashReportAsync(upload)))!));
             var outbox = new PendingCrashReports(Path.Combine(root, "pending-crash"));
@@ -304,11 +299,11 @@ public sealed class BackendTests(StandInFixture fx) : IClassFixture<StandInFixtu
     [Fact]
     public async Task B13_published_keys_verify_what_the_backend_signs()
     {
-        var keys = (await fx.Backend().GetKeysAsync()).Keys;
-        var key = keys.Single(k => k.Role == "manifest");
+        var client = await fx.SignedIn("alice");
+        var key = (await client.GetKeysAsync()).Keys.Single(k => k.Role == "manifest");
         Assert.Equal((ManifestVerifier.Prefix, "ed25519"), (key.SignedMessagePrefix, key.Algorithm));
         var verifier = ManifestVerifier.FromBase64(new Dictionary<string, string> { [key.KeyId] = key.PublicKey });
-        verifier.Verify(StandInKey.Sign(new { buildId = "fabric-1" }, ManifestVerifier.Prefix));
+        Assert.Equal("fabric-1", verifier.VerifyAndParse(await client.GetManifestAsync("fabric-1"), "fabric-1").BuildId);
     }
 
     [Fact]

@@ -18,10 +18,7 @@ public sealed class InstallTests : IClassFixture<StandInFixture>, IDisposable
     {
         _fx = fx;
         _http = new HttpClient(new OfficialHostRouter(_fx.Server.BaseUri));
-        _installer = new MinecraftInstaller(_http, new DownloadManager(_http), PlatformInfo.Current)
-        {
-            ProcessorRunner = new JavaProcessorRunner(),
-        };
+        _installer = new MinecraftInstaller(_http, new DownloadManager(_http), PlatformInfo.Current);
     }
 
     public void Dispose()

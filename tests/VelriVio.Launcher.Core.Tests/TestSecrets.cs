@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using VelriVio.Launcher.Core.Auth;
 using VelriVio.Launcher.Core.Backend;
@@ -35,6 +37,16 @@ public sealed class StandInFixture : IAsyncLifetime
     public async Task InitializeAsync() => Server = await StandInServer.StartAsync();
 
     public async Task DisposeAsync() => await Server.DisposeAsync();
+
+    /// <summary>A loopback base address where nothing listens, as a backend or feed that is offline.</summary>
+    public static Uri ClosedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return new Uri($"http://127.0.0.1:{port}/");
+    }
 
     /// <summary>A backend client as the launcher builds it: its secret store, an HttpClient on BackendUrl, its
     /// device id.</summary>

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using VelriVio.Launcher.Core.Backend;
 using VelriVio.Launcher.Core.Diagnostics;
 using VelriVio.Launcher.Core.Download;
@@ -42,15 +40,6 @@ public sealed class UpdateCheckTests : IAsyncLifetime
         new HttpClient(), feedUrl, isBlocked: v => v == "9.9.9",
         trust: trusted ? UpdateTrust.FromBase64(StandInKey.PinnedKeys, [], StatePath) : null);
 
-    static string ClosedPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return $"http://127.0.0.1:{port}/downloads/latest.json";
-    }
-
     [Fact]
     public async Task CheckAsync_offers_the_feed_version_then_the_304_cache_then_the_backend_when_the_feed_is_down()
     {
@@ -62,7 +51,7 @@ public sealed class UpdateCheckTests : IAsyncLifetime
         Assert.Equal(offer, await updater.CheckAsync("stable", "1.0.0", _rid));
         Assert.Equal("feed-304", updater.LastSource);
 
-        var fallback = Updater(ClosedPort());
+        var fallback = Updater(new Uri(StandInFixture.ClosedPort(), "downloads/latest.json").ToString());
         Assert.Equal(offer, await fallback.CheckAsync("stable", "1.0.0", _rid));
         Assert.Equal("backend", fallback.LastSource);
         Assert.IsType<HttpRequestException>(fallback.LastFeedError);
