@@ -271,11 +271,12 @@ public static partial class CrashDetector
 
     private static string Head(string text, int bytes)
     {
-        // The size is checked in UTF-8 bytes, but the cut is made in characters. For ASCII text,
-        // 70,000 characters against 65,536 keeps 65,536 characters plus the marker.
+        // The size is checked and the cut made in UTF-8 bytes, at a whole character. For ASCII
+        // text, 70,000 characters against 65,536 keeps 65,536 characters plus the marker.
         if (Encoding.UTF8.GetByteCount(text) > bytes)
         {
-            return text.Substring(0, Math.Min(text.Length, bytes)) + "\n[...]";
+            Encoding.UTF8.GetEncoder().Convert(text, new byte[bytes], true, out int chars, out _, out _);
+            return text.Substring(0, chars) + "\n[...]";
         }
         return text;
     }

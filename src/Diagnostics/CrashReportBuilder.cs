@@ -143,7 +143,7 @@ public static class CrashReportBuilder
         var redacted = CrashRedactor.Redact(header, secrets, CrashRedactor.LocalNames());
         return new CrashReportUpload("launcher-exception", null, Trim(launcherVersion, 32), platform.Os, Trim(platform.Arch, 16),
             null, null, null, null, null, CrashRedactor.Cap(redacted), DateTimeOffset.UtcNow,
-            Auto: true, ShaderPack: null, Artifacts: new[] { "exception", "launcher.log" }, Gpu: null, ClientVersion: null);
+            Auto: null, ShaderPack: null, Artifacts: new[] { "exception", "launcher.log" }, Gpu: null, ClientVersion: null);
     }
 
     private static string Trim(string s, int max) => s.Length <= max ? s : s[..max];

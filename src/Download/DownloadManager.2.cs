@@ -216,10 +216,13 @@ public sealed partial class DownloadManager
             File.Delete(part);
             offset = 0;
         }
-        // A part of exactly the expected size skips the request. The caller's hash check still
-        // decides whether it is kept.
+        // A part of exactly the expected size skips the request and counts as resumed. The
+        // caller's hash check still decides whether it is kept.
         if (item.Size is { } done && offset == done && offset > 0)
+        {
+            onResumed(offset);
             return;
+        }
 
         // Begin and End stay paired through the finally. The early return above never calls Begin.
         host?.Begin();

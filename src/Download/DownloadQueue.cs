@@ -210,8 +210,9 @@ public sealed class DownloadQueue
         {
             // Task.Run keeps the synchronous start of the work off the caller's thread.
             await Task.Run(() => _work(job, progress, cts.Token), cts.Token);
+            // A stale run (paused, then resumed as a newer run) leaves the newer run's state alone.
             lock (_gate)
-                if (job.State == QueueState.Running)
+                if (job.State == QueueState.Running && ReferenceEquals(job.Cts, cts))
                 {
                     job.State = QueueState.Done;
                     job.Fraction = 1;
@@ -224,10 +225,10 @@ public sealed class DownloadQueue
         }
         catch (Exception ex)
         {
-            // An OperationCanceledException not from this run's source lands here and marks a
-            // still-running job Failed.
+            // An OperationCanceledException not from this run's source lands here and marks the
+            // job Failed while this run is still its current one.
             lock (_gate)
-                if (job.State == QueueState.Running)
+                if (job.State == QueueState.Running && ReferenceEquals(job.Cts, cts))
                 {
                     job.State = QueueState.Failed;
                     job.Error = ex;

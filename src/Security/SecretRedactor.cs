@@ -21,7 +21,7 @@ internal static partial class SecretRedactor
     private static partial Regex OauthCodeRegex();
 
     [GeneratedRegex(
-        """(?i)(UC_LAUNCH_AUTHORIZATION|accessToken|access_token|refreshToken|refresh_token|id_token|identityToken|xstsToken|xblToken|clientToken|sessionToken|authorization|RpsTicket)((?:"|%22)?(?:\s|%20)*(?:[=:]|%3A|%3D)(?:\s|%20)*)("|%22)?(?:(?!%22|%26|%2C)[^\s",;}&])+""")]
+        """(?i)(UC_LAUNCH_AUTHORIZATION|accessToken|access_token|refreshToken|refresh_token|id_token|identityToken|xstsToken|xblToken|clientToken|sessionToken|authorization|RpsTicket)((?:"|%22)?(?:\s|%20)*(?:[=:]|%3A|%3D)(?:\s|%20)*)("|%22)?(?:(?:Bearer|Basic)(?:\s|%20)+)?(?:(?!%22|%26|%2C)[^\s",;}&])+""")]
     private static partial Regex SensitiveKeyValueRegex();
 
     public static string RedactForDiagnostics(string? text)

@@ -78,8 +78,9 @@ public static class GpuInfo
         };
         using var p = System.Diagnostics.Process.Start(psi);
         if (p is null) return null;
-        // Stdout is drained before the wait so a full pipe cannot block the child from exiting.
+        // Both pipes are drained before the wait so a full pipe cannot block the child from exiting.
         var read = p.StandardOutput.ReadToEndAsync();
+        _ = p.StandardError.ReadToEndAsync();
         if (!p.WaitForExit(8000))
         {
             // Kill throws if the process exited after the 8-second wait gave up.

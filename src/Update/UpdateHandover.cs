@@ -166,8 +166,9 @@ public static class UpdateHandover
             }
             if (child == null || child.HasExited)
             {
-                // A final marker written between the last check and the exit still counts.
-                if (UpdateHealth.Read(root) is { Healthy: true })
+                // A final marker for this version written between the last check and the exit still
+                // counts.
+                if (UpdateHealth.Read(root) is { Healthy: true } last && SameVersion(last.Version, version))
                 {
                     LauncherLog.Info($"Update helper: {version} started healthy");
                     return HelperOutcome.Healthy;

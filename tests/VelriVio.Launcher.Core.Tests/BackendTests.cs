@@ -289,6 +289,9 @@ public sealed class BackendTests(StandInFixture fx) : IClassFixture<StandInFixtu
             Assert.Contains("IllegalStateException", received.Report.Report);
             Assert.DoesNotContain("secret-mc-token-123", received.Report.Report);
             Assert.DoesNotContain("Steve_VV", received.Report.Report);
+            // A launcher exception is reported only by the player's choice, so it is not automatic.
+            Assert.Null(CrashReportBuilder.BuildLauncherException("settings", new IOException("disk full"), "1.4.2",
+                PlatformInfo.Current, [], "").Auto);
         }
         finally
         {

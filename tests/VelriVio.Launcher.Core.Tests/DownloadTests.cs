@@ -109,6 +109,33 @@ public sealed class DownloadTests(StandInFixture fx) : IClassFixture<StandInFixt
         Assert.Equal((2, 2), (runs["a"], runs["b"]));
     }
 
+    [Fact]
+    public async Task A_paused_run_that_ends_after_its_job_resumed_leaves_the_new_run_alone()
+    {
+        // The work ignores its token, so the paused run still ends after the resumed one began.
+        var gates = new ConcurrentQueue<TaskCompletionSource>();
+        var queue = new DownloadQueue((job, progress, ct) =>
+        {
+            var gate = new TaskCompletionSource();
+            gates.Enqueue(gate);
+            progress.Report(new PlayProgress("Downloading", gates.Count / 10.0));
+            return gate.Task;
+        });
+        var a = queue.Enqueue("a", "World A");
+        await Until(() => a.Fraction == 0.1);
+        queue.Pause("a");
+        queue.Resume("a");
+        await Until(() => a.State == QueueState.Running && a.Fraction == 0.2);
+        var b = queue.Enqueue("b", "World B");
+
+        var staleEnded = new TaskCompletionSource();
+        var stale = gates.ToArray()[0];
+        queue.Changed += () => { if (stale.Task.IsCompleted) staleEnded.TrySetResult(); };
+        stale.SetResult();
+        await staleEnded.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal((QueueState.Running, QueueState.Queued), (a.State, b.State));
+    }
+
     static async Task Until(Func<bool> condition)
     {
         for (var i = 0; !condition(); i++)
