@@ -275,8 +275,7 @@ public static partial class CrashDetector
         // text, 70,000 characters against 65,536 keeps 65,536 characters plus the marker.
         if (Encoding.UTF8.GetByteCount(text) > bytes)
         {
-            Encoding.UTF8.GetEncoder().Convert(text, new byte[bytes], true, out int chars, out _, out _);
-            return text.Substring(0, chars) + "\n[...]";
+            return CrashRedactor.TakeBytes(text, bytes, fromEnd: false) + "\n[...]";
         }
         return text;
     }

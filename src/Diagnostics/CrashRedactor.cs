@@ -187,7 +187,7 @@ public static partial class CrashRedactor
     /// <paramref name="bytes"/>, found by binary search on length. A pair split by the cut loses
     /// its remaining half, so no half pair is returned.
     /// </summary>
-    private static string TakeBytes(string s, int bytes, bool fromEnd)
+    internal static string TakeBytes(string s, int bytes, bool fromEnd)
     {
         // Covers a zero budget and a negative one, which occurs when maxBytes is smaller than the
         // marker.
