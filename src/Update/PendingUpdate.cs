@@ -1,6 +1,6 @@
 namespace VelriVio.Launcher.Core.Update;
 
-/// <summary>A fully-staged update waiting for the next clean exit (LAUNCHER.md §7.3).</summary>
+/// <summary>A fully-staged update waiting for the next clean exit.</summary>
 public sealed record PendingUpdate(
     string Version,
     string StagedDir,

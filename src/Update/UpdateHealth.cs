@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace VelriVio.Launcher.Core.Update;
 
-/// <summary>The startup-health marker that gates writing the "this build is good" head pointer (LAUNCHER.md §7.4).
+/// <summary>The startup-health marker that gates writing the "this build is good" head pointer.
 /// A swap stages the new exe and exits; the NEXT run writes the marker BEFORE anything can crash. Only a run that
 /// survives UI creation marks it healthy (<see cref="MarkerName"/>) and marks the CURRENT version healthy
 /// (<see cref="OkName"/>) - promoting the head pointer can then never be blocked by the crash it was meant to catch,

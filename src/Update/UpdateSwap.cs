@@ -25,7 +25,7 @@ public static class UpdateSwap
 
     /// <summary>Lay the verified package out in <paramref name="stagedDir"/> and
     /// record what was staged in the pending marker.</summary>
-    /// <remarks>rev: every staged file is hashed here; validation later checks
+    /// <remarks>Every staged file is hashed here; validation later checks
     ///     the staged files against these hashes.</remarks>
     public static PendingUpdate Stage(string updatesRoot, string version, string stagedDir, string mainExe)
     {
@@ -85,7 +85,7 @@ public static class UpdateSwap
     /// <summary>The pending update when, and only when, everything checks out.
     /// Otherwise the staging folder and the marker are removed and the problem
     /// is reported.</summary>
-    /// <remarks>rev: every file's path is re-checked (<see cref="PathSafety"/>)
+    /// <remarks>Every file's path is re-checked (<see cref="PathSafety"/>)
     ///     and hashed against the hashes recorded at staging time.</remarks>
     public static PendingUpdate? Validate(string updatesRoot, string currentVersion, out string? rejected)
     {
@@ -183,7 +183,7 @@ public static class UpdateSwap
             return new SwapResult(SwapStatus.Applied, pending.Version, BackupTag: stamp,
                 Files: pending.Files.Select(f => f.Path).ToList());
         }
-        // rev: a traversal or a symlink in the staged set is a broken package,
+        // A traversal or a symlink in the staged set is a broken package,
         // not a file operation; do not keep asking on every start.
         catch (UnsafePathException e)
         {
@@ -226,7 +226,7 @@ public static class UpdateSwap
                 if (hadBackup)
                     File.Move(backup, dest);
             }
-            // rev: one file refusing the move does not stop the rest;
+            // One file refusing the move does not stop the rest;
             // the first failure is returned.
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or UnsafePathException)
             {
@@ -246,7 +246,7 @@ public static class UpdateSwap
 
     /// <returns>null on success; otherwise what went wrong (the old files are
     /// back by then).</returns>
-    /// <remarks>rev: every file goes through a <c>.uc-new</c> copy with its
+    /// <remarks>Every file goes through a <c>.uc-new</c> copy with its
     ///     Unix mode fixed up before the move, so the destination never shows
     ///     a half-copied file. A failure mid-set rolls every already-moved
     ///     file back.</remarks>
@@ -326,7 +326,7 @@ public static class UpdateSwap
 
     /// <summary>Remove leftovers of a previous update: old, bad and half-copied
     /// files, and the helpers the checker hands control to.</summary>
-    /// <remarks>rev: helpers are kept for a grace period so a checker that is
+    /// <remarks>Helpers are kept for a grace period so a checker that is
     ///     just starting up can still find its own.</remarks>
     public static void CleanupOld(string installDir) => CleanupOld(installDir, DateTime.UtcNow);
 
@@ -337,7 +337,7 @@ public static class UpdateSwap
         {
             foreach (var file in Directory.EnumerateFiles(installDir, "*", SearchOption.AllDirectories))
             {
-                // rev: whether a helper is recent is decided against the
+                // Whether a helper is recent is decided against the
                 // injectable clock.
                 var name = Path.GetFileName(file);
                 // Helpers are handled first and skipped afterwards, so the tag rules below never
@@ -364,7 +364,7 @@ public static class UpdateSwap
     /// <summary>Drop leftovers of finished updates: folders that are not the
     /// update being applied and launcher packages, including a partial
     /// download the launcher was killed in the middle of writing.</summary>
-    /// <remarks>rev: packages are matched by their <c>launcher-*.zip</c> name.</remarks>
+    /// <remarks>Packages are matched by their <c>launcher-*.zip</c> name.</remarks>
     public static void CleanupStaging(string updatesRoot)
     {
         try
@@ -394,14 +394,14 @@ public static class UpdateSwap
     /// the installed one. The staged folder of a pending update and a folder
     /// the running launcher (per <paramref name="runningPath"/>) is inside
     /// stay; newer leftovers stay too.</summary>
-    /// <remarks>rev: returns the paths actually removed (folders and files)
+    /// <remarks>Returns the paths actually removed (folders and files)
     ///     for the start-up report line.</remarks>
     public static IReadOnlyList<string> CleanupApplied(string updatesRoot, string currentVersion, string? runningPath,
         Action<string>? log = null)
     {
         log ??= m => LauncherLog.Info(m);
         var removed = new List<string>();
-        // rev: an unparsable installed version is not a reason to fail
+        // An unparsable installed version is not a reason to fail
         // start-up; leftovers stay.
         Version current;
         try { current = SelfUpdater.ParseVersion(currentVersion); }

@@ -8,7 +8,7 @@ namespace VelriVio.Launcher.Core.Update;
 
 /// <summary>Verify ed25519 signatures against pinned public keys (32 raw
 /// bytes) over the signed message.</summary>
-/// <remarks>rev: the signed message is the RFC 8785 canonical body prefixed
+/// <remarks>The signed message is the RFC 8785 canonical body prefixed
 /// with the role prefix. That prefix separates roles, so a manifest signature
 /// cannot be replayed as a key-revocations one.</remarks>
 public sealed class UpdateTrust
@@ -44,18 +44,18 @@ public sealed class UpdateTrust
     /// machine.</summary>
     public List<string> ValidSigners(SignedManifest signed, string prefix)
     {
-        // rev: one algorithm, one canonical form -- an unknown value means the
+        // One algorithm, one canonical form -- an unknown value means the
         // document was not produced by a signer this build knows about.
         if (signed.Canonicalization is not null and not "jcs-rfc8785")
             return new List<string>();
-        // rev: the signature list when it has entries, otherwise the single signature.
+        // The signature list when it has entries, otherwise the single signature.
         var entries = signed.Signatures is { Count: > 0 } all ? all : signed.Signature is { } one ? [one] : [];
         // The body is built at most once, and only when a signature reaches verification.
         byte[]? canonicalBody = null;
         var valid = new List<string>();
         foreach (var sig in entries)
         {
-            // rev: an ed25519 signature over some other message than the
+            // An ed25519 signature over some other message than the
             // agreed one proves nothing, even with a good key.
             if (sig is null || sig.KeyId is null || !string.Equals(sig.Algorithm, "ed25519", StringComparison.OrdinalIgnoreCase) ||
                 (sig.SignedMessagePrefix is not null && sig.SignedMessagePrefix != prefix))
@@ -143,7 +143,7 @@ public sealed class UpdateTrust
     {
         if (_statePath is null) return;
         try { State.Save(_statePath); }
-        // rev: failing to persist the trust state is not worth failing an
+        // Failing to persist the trust state is not worth failing an
         // update over.
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
