@@ -130,8 +130,8 @@ public sealed class SelfUpdater
     public UpdateOffer Evaluate(SignedManifest signed, string channel, string currentVersion, string rid)
     {
         // WHICH keys may sign updates: set only when a trust base is installed.
-        if (_trust is null) _verifier.Verify(signed, "velrivio.launcher-update.v1\n");
-        else if (_trust.ValidSigners(signed, "velrivio.launcher-update.v1\n").Count == 0)
+        if (_trust is null) _verifier.Verify(signed, ManifestVerifier.UpdatePrefix);
+        else if (_trust.ValidSigners(signed, ManifestVerifier.UpdatePrefix).Count == 0)
             throw new ManifestVerificationException("Update document has no valid signature by a pinned, non-revoked key");
         // Parsing happens only after a signature check has passed or thrown.
         var m = JsonSerializer.Deserialize<UpdateManifest>(signed.Manifest, Json.Options)

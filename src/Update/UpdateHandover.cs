@@ -206,7 +206,7 @@ public static class UpdateHandover
                 return HelperOutcome.RollbackFailed;
             }
             return RestorePrevious(root, installDir, marker.Version, tag, files, procs,
-                $"{marker.Version} did not start healthy {3} times");
+                $"{marker.Version} did not start healthy {UpdateHealth.MaxUnconfirmedStarts} times");
         }
         catch (Exception ex)
         {

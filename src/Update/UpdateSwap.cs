@@ -342,7 +342,7 @@ public static class UpdateSwap
                 var name = Path.GetFileName(file);
                 // Helpers are handled first and skipped afterwards, so the tag rules below never
                 // delete a recent helper.
-                if (name.Contains(".uc-helper-", StringComparison.Ordinal))
+                if (name.Contains(UpdateHandover.HelperTag, StringComparison.Ordinal))
                 {
                     if (!UpdateHandover.IsRecentHelper(name, utcNow))
                         TryDelete(file);

@@ -95,7 +95,7 @@ public sealed class UpdateTrust
         RevocationDocument? doc;
         try { doc = JsonSerializer.Deserialize<RevocationDocument>(signed.Manifest, Json.Options); }
         catch (JsonException) { return "wrong-document"; }
-        if (doc is null || doc.Product != "launcher" || doc.SchemaVersion != 1)
+        if (doc is null || doc.Product != SelfUpdater.Product || doc.SchemaVersion != 1)
             return "wrong-document";
         lock (_gate)
         {
