@@ -110,7 +110,7 @@ public sealed class SelfUpdater
                 Diagnostics.LauncherLog.Info("Launcher revocation list ignored: " + rejected);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-        catch (BackendException nx) when (nx.Status == 404)
+        catch (BackendException ex) when (ex.Status == 404)
         {
             // An honest "no revocation issued".
             LastRevocationsResult = null;

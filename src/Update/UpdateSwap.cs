@@ -254,7 +254,7 @@ public static class UpdateSwap
     {
         // Replaced files are recorded in order so they can be restored in reverse.
         var moved = new List<(string dest, string backup)>();
-        var staged2 = new List<string>(); // new files already in place; removed on rollback
+        var placed = new List<string>(); // new files already in place; removed on rollback
         try
         {
             foreach (var f in p.Files)
@@ -282,7 +282,7 @@ public static class UpdateSwap
                 }
                 // No overwrite is needed: dest was moved away above or never existed.
                 File.Move(fresh, dest);
-                staged2.Add(dest);
+                placed.Add(dest);
             }
             return null;
         }
@@ -290,7 +290,7 @@ public static class UpdateSwap
         {
             // New files are removed first and backups then moved back, so a file that had no
             // predecessor ends up absent.
-            foreach (var path in staged2)
+            foreach (var path in placed)
                 TryDelete(path);
             foreach (var (dest, backup) in ((IEnumerable<(string, string)>)moved).Reverse())
             {

@@ -30,7 +30,7 @@ public sealed class UpdateTrustState
     /// <summary>Revoked lowercase hex SHA-256 values.</summary>
     public HashSet<string> RevokedSha256 { get; set; } = new(StringComparer.Ordinal);
 
-    /// <summary>Highest build number recorded per key.</summary>
+    /// <summary>Highest build number recorded per channel.</summary>
     public Dictionary<string, long> HighestBuild { get; set; } = new(StringComparer.Ordinal);
 
     public static UpdateTrustState Load(string path)
