@@ -134,30 +134,30 @@ public sealed class PlayOrchestrator
     private async Task<MinecraftSession> ValidatedForLaunchAsync(
         MinecraftSession session, Func<DeviceCode, Task>? showDeviceCode, CancellationToken ct)
     {
-        MinecraftSession? checked_;
+        MinecraftSession? validated;
         try
         {
-            checked_ = await _msAuth.ValidateForLaunchAsync(session, ct);
+            validated = await _msAuth.ValidateForLaunchAsync(session, ct);
         }
         catch (Exception ex) when (IsBadData(ex))
         {
             throw new AuthException(
                 "Unexpected Minecraft services response: " + ex.GetType().Name);
         }
-        if (checked_ is null)
+        if (validated is null)
         {
             LauncherLog.Info("Microsoft: launch check: the stored sign-in cannot be refreshed; asking for the sign-in code");
             if (showDeviceCode is null)
                 throw new MicrosoftSignInRequiredException();
-            checked_ = await DeviceCodeSignInAsync(showDeviceCode, ct);
+            validated = await DeviceCodeSignInAsync(showDeviceCode, ct);
         }
         // Both ids are compared as Guids, so the dashed and undashed forms of the same id match.
         // If either id fails to parse, that counts as a mismatch and is refused.
-        if (!Guid.TryParse(checked_.Uuid, out var fresh)
+        if (!Guid.TryParse(validated.Uuid, out var fresh)
             || !Guid.TryParse(session.Uuid, out var expected)
             || fresh != expected)
-            throw new MinecraftLinkMismatchException(session.Username, checked_.Username);
-        return checked_;
+            throw new MinecraftLinkMismatchException(session.Username, validated.Username);
+        return validated;
     }
 
     /// <summary>End-to-end: resolve build, verify manifest, license check, sync files, launch.</summary>
@@ -210,7 +210,7 @@ public sealed class PlayOrchestrator
             throw;
         }
 
-        (var buildId2, var rp2, _, var mcVersion, var install, var gameDir, var clientFiles,
+        (var preparedBuildId, var preparedProfile, _, var mcVersion, var install, var gameDir, var clientFiles,
             var earlyWindow, var earlyWindowSkip) = await PrepareAsync(
             server, (buildId, rp, files), license, progress, ct);
 
@@ -235,7 +235,7 @@ public sealed class PlayOrchestrator
         // Requested only after every download and check has passed, because the authorization is
         // single-use and an earlier failure would waste it.
         var authorization = await _backend.CreateLaunchAuthorizationAsync(
-            new LaunchAuthorizationRequest(server.Id, buildId2, link.GameAccountId), ct);
+            new LaunchAuthorizationRequest(server.Id, preparedBuildId, link.GameAccountId), ct);
 
         // The splash JAR is verified once more; one that fails is left out of the launch.
         (var earlyWindowJar, var earlyWindowSkipReason) =
@@ -263,8 +263,8 @@ public sealed class PlayOrchestrator
 
         // A skip reason from the last-moment check takes precedence over the one from
         // installation.
-        GameDefaults.Apply(gameDir, rp2.Loader, earlyWindowJar is not null, earlyWindowSkipReason ?? earlyWindowSkip);
-        InstanceTools.MarkPlayed(gameDir, buildId2, server.Id);
+        GameDefaults.Apply(gameDir, preparedProfile.Loader, earlyWindowJar is not null, earlyWindowSkipReason ?? earlyWindowSkip);
+        InstanceTools.MarkPlayed(gameDir, preparedBuildId, server.Id);
 
         // The shader starting preset, only where the instance still needs one.
         try
@@ -306,8 +306,8 @@ public sealed class PlayOrchestrator
         // The launch secrets are registered so they can be hidden wherever they would be shown.
         SecretRegistry.Add(msSession.AccessToken, license.Session.AccessToken, authorization.Token);
         LastSession = new LaunchSession(
-            gameDir, DateTimeOffset.UtcNow, server.Id, buildId2, mcVersion,
-            rp2.Loader, rp2.LoaderVersion,
+            gameDir, DateTimeOffset.UtcNow, server.Id, preparedBuildId, mcVersion,
+            preparedProfile.Loader, preparedProfile.LoaderVersion,
             new[] { msSession.AccessToken, license.Session.AccessToken, authorization.Token }.Distinct().ToList(),
             new[] { msSession.Username, msSession.Uuid, profileId.ToString("N"), link.Name,
                     me.Username, me.DisplayName, me.Email ?? "" }
@@ -333,7 +333,7 @@ public sealed class PlayOrchestrator
         // it throws MicrosoftSignInRequiredException.
         var manifest = await LoadManifestAsync(server, progress, ct);
         var license = await ConfirmLicenseAsync(null, progress, ct);
-        return await PrepareAsync(manifest.server,
+        return await PrepareAsync(manifest.Server,
             (manifest.BuildId, manifest.Profile, manifest.Files), license, progress, ct);
     }
 
@@ -346,7 +346,7 @@ public sealed class PlayOrchestrator
     /// against the server list: when the world now advertises another build, that one is used instead
     /// of failing. <paramref name="server"/> in the result is the advertisement actually used.
     /// </summary>
-    private async Task<(ServerInfo server, string BuildId, MinecraftRuntimeProfile Profile, List<ManifestFile> Files)>
+    private async Task<(ServerInfo Server, string BuildId, MinecraftRuntimeProfile Profile, List<ManifestFile> Files)>
         LoadManifestAsync(ServerInfo server, IProgress<PlayProgress> progress, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(server.CurrentBuildId))
