@@ -37,8 +37,8 @@ public static class PlayErrors
 
         // Only a single-inner aggregate is unwrapped. One with several inners matches nothing
         // below and ends as unexpected.
-        if (ex is AggregateException { InnerExceptions.Count: 1 } inner)
-            ex = inner.InnerExceptions[0];
+        if (ex is AggregateException { InnerExceptions.Count: 1 } aggregate)
+            ex = aggregate.InnerExceptions[0];
 
         if (ex is OperationCanceledException)
         {
