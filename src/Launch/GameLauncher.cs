@@ -6,7 +6,7 @@ namespace VelriVio.Launcher.Core.Launch;
 /// <summary>Starts Minecraft from a <see cref="LaunchCommand"/> and mirrors its output to a log file.</summary>
 public static class GameLauncher
 {
-    /// <summary>Extra environment entries overlaid onto the inherited child environment (e.g. the marker's <c>JAVA_TOOL_OPTIONS</c>).</summary>
+    /// <summary>Extra environment entries overlaid onto the inherited child environment (e.g. <c>UC_LAUNCH_AUTHORIZATION</c>).</summary>
     public static Process Start(LaunchCommand cmd, IReadOnlyDictionary<string, string>? env = null)
     {
         Directory.CreateDirectory(cmd.WorkingDirectory);
