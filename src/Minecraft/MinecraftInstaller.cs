@@ -82,7 +82,7 @@ public sealed class MinecraftInstaller
             ?? throw new LauncherException("Empty asset index");
         // Several asset names can share one object hash, so each object is downloaded once.
         var assetItems = assetIndex.Objects.Values.DistinctBy(o => o.Hash).Select(o =>
-            new DownloadItem("https://resources.download.minecraft.net/" + AssetPrefix(o.Hash) + "/" + o.Hash,
+            new DownloadItem(OfficialSources.AssetBaseUrl + AssetPrefix(o.Hash) + "/" + o.Hash,
                 "objects/" + o.Hash[..2] + "/" + o.Hash, o.Size, Sha1: o.Hash)).ToList();
 
         var downloads = new[]
@@ -142,8 +142,7 @@ public sealed class MinecraftInstaller
 
     async Task<JavaRuntimeManifest> GetJavaManifestAsync(string component, CancellationToken ct)
     {
-        const string allUrl = "https://launchermeta.mojang.com/v1/products/java-runtime/2ec0cc96c44e5a76b9c8b7c39df7210883d12871/all.json";
-        using var all = await _http.GetFromJsonAsync<JsonDocument>(allUrl, ct)
+        using var all = await _http.GetFromJsonAsync<JsonDocument>(OfficialSources.JavaRuntimeIndexUrl, ct)
             ?? throw new LauncherException("Empty Java runtime index");
         var platform = _platform.JavaRuntimePlatform;
         if (!all.RootElement.TryGetProperty(platform, out var platformNode)

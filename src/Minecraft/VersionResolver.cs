@@ -14,7 +14,7 @@ public sealed class VersionResolver
     /// manifest.
     /// </summary>
     public async Task<VersionManifest> GetVersionManifestAsync(CancellationToken ct = default)
-        => await _http.GetFromJsonAsync<VersionManifest>("https://piston-meta.mojang.com/mc/game/version_manifest_v2.json", Json.Options, ct)
+        => await _http.GetFromJsonAsync<VersionManifest>(OfficialSources.VersionManifestUrl, Json.Options, ct)
            ?? throw new LauncherException("Empty Mojang version manifest");
 
     /// <summary>Fetch and hash-verify a vanilla version JSON by id from the official manifest.</summary>
@@ -40,7 +40,7 @@ public sealed class VersionResolver
         if (loaderVersion is null)
         {
             using var loaders = await _http.GetFromJsonAsync<JsonDocument>(
-                $"https://meta.fabricmc.net/v2/versions/loader/{Uri.EscapeDataString(mcVersion)}", ct)
+                $"{OfficialSources.FabricMetaUrl}versions/loader/{Uri.EscapeDataString(mcVersion)}", ct)
                 ?? throw new LauncherException("Empty Fabric loader list");
             foreach (var e in loaders.RootElement.EnumerateArray())
             {
@@ -54,7 +54,7 @@ public sealed class VersionResolver
             if (loaderVersion is null) throw new LauncherException($"No stable Fabric loader for {mcVersion}");
         }
 
-        var url = $"https://meta.fabricmc.net/v2/versions/loader/{Uri.EscapeDataString(mcVersion)}/{Uri.EscapeDataString(loaderVersion)}/profile/json";
+        var url = $"{OfficialSources.FabricMetaUrl}versions/loader/{Uri.EscapeDataString(mcVersion)}/{Uri.EscapeDataString(loaderVersion)}/profile/json";
         var (profile, hashes) = ParseFabricProfile(await _http.GetByteArrayAsync(url, ct));
 
         // Resolve Fabric's SHA1 when its launcher profile does not include the artifact hash.
