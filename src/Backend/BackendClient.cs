@@ -99,11 +99,10 @@ public sealed class BackendClient
                 {
                     var challenge = await SendJsonAsync<PowChallenge>(HttpMethod.Get, "auth/pow",
                         null, auth: false, ct);
-                    var chal = challenge.Challenge;
                     // The proof-of-work search runs on the thread pool so a CPU-bound solve does
                     // not hold the caller's thread. ct can stop it.
                     var nonce = await Task.Run(() => PowSolver.Solve(challenge.Challenge, challenge.Difficulty, ct), ct);
-                    pow = new PowSolutionDto(chal, nonce);
+                    pow = new PowSolutionDto(challenge.Challenge, nonce);
                     continue;
                 }
             }
@@ -271,11 +270,9 @@ public sealed class BackendClient
             // Revocation gets at most 5 s on top of the caller's own cancellation.
             cts.CancelAfter(TimeSpan.FromSeconds(5));
 
-            var refreshToken = pair.RefreshToken;
-
             using var req = new HttpRequestMessage(HttpMethod.Post, "auth/logout")
             {
-                Content = JsonContent.Create(new RefreshRequest(refreshToken), options: Json.Options)
+                Content = JsonContent.Create(new RefreshRequest(pair.RefreshToken), options: Json.Options)
             };
             using var resp = await _http.SendAsync(req, cts.Token);
             if (!resp.IsSuccessStatusCode)
@@ -460,9 +457,8 @@ public sealed class BackendClient
             {
                 // Read from the store on each attempt, so the retry after a successful refresh
                 // carries the new access token.
-                var access = _tokens.Tokens?.AccessToken
-                             ?? throw new LauncherException("Not logged in");
-                authUsed = access;
+                authUsed = _tokens.Tokens?.AccessToken
+                           ?? throw new LauncherException("Not logged in");
                 req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authUsed);
             }
 
