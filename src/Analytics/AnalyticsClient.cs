@@ -87,7 +87,7 @@ namespace VelriVio.Launcher.Core.Analytics
                 EventId = Guid.NewGuid().ToString("D"),
                 EventName = e.Name,
                 Ts = _time.GetUtcNow().ToUnixTimeMilliseconds(),
-                SchemaVersion = 1,
+                SchemaVersion = LauncherEvents.SchemaVersion,
                 ClientVersion = ClientVersion,
                 ClientSessionId = SessionId.ToString("D"),
                 Props = e.Props,
