@@ -25,7 +25,7 @@ public sealed record UnlinkLimits(
     int? MinReason,
     int? MaxReason);
 
-/// <summary>Whole <c>GET /account/unlink/requests</c> response.</summary>
+/// <summary>Whole <c>GET /me/minecraft/unlink-requests</c> response.</summary>
 public sealed record UnlinkRequests(
     List<UnlinkRequest>? Items,
     UnlinkRequest? Open,
@@ -34,7 +34,7 @@ public sealed record UnlinkRequests(
     UnlinkLimits? Limits);
 
 /// <summary>
-/// JSON body for <c>POST /account/unlink/request</c>.
+/// JSON body for <c>POST /me/minecraft/unlink-requests</c>.
 /// </summary>
 public sealed record UnlinkRequestBody(string Reason);
 
