@@ -16,7 +16,7 @@ public sealed class LauncherSettings
     public const string DefaultBackendUrl = "https://velrivio.example/api/v1/";
     public const string AllowCustomPinsEnv = "UC_ALLOW_CUSTOM_PINNED_KEYS";
 
-    public string BackendUrl { get; set; } = "https://velrivio.example/api/v1/";
+    public string BackendUrl { get; set; } = DefaultBackendUrl;
     public string SiteUrl { get; set; } = "https://velrivio.example";
     public int RamMb { get; set; } = 4 * 1024;
     public int DownloadParallelism { get; set; } = 12;
@@ -103,7 +103,7 @@ public sealed class LauncherSettings
                 // A resolved fallback is written back so later starts read it
                 // as the saved language.
                 if (Languages.Find(saved) is null)
-                    PersistLanguage(filePath, () => WithLanguage(raw, loaded.Language));
+                    PersistSettings(filePath, () => WithLanguage(raw, loaded.Language));
                 // Runs after the language write-back and rereads the file, so that write is kept.
                 EnsureAnalyticsId(filePath, loaded);
                 return loaded;
@@ -119,7 +119,7 @@ public sealed class LauncherSettings
         // No settings file yet: this is a first run.
         settings.FirstRun = true;
         // The whole default object is written, including its new analytics id.
-        PersistLanguage(filePath, settings.Serialize);
+        PersistSettings(filePath, settings.Serialize);
         return settings;
 
         LauncherSettings Fresh() => new()
@@ -138,7 +138,7 @@ public sealed class LauncherSettings
     public static string WithLanguage(string settingsJson, string language)
     {
         // A root that is not an object makes AsObject throw InvalidOperationException, which
-        // PersistLanguage catches and logs.
+        // PersistSettings catches and logs.
         var obj = JsonNode.Parse(settingsJson)?.AsObject() ?? new JsonObject();
         // ToList takes the names first, because the object cannot be changed while it is
         // enumerated.
@@ -162,7 +162,7 @@ public sealed class LauncherSettings
         if (System.Guid.TryParse(loaded.AnalyticsInstallId, out _)) return;
         loaded.AnalyticsInstallId = System.Guid.NewGuid().ToString("D");
         loaded.FirstRun = true;
-        PersistLanguage(filePath, () =>
+        PersistSettings(filePath, () =>
         {
             // Reads the current file rather than the original raw text, so a language written back
             // earlier in Load survives.
@@ -182,7 +182,7 @@ public sealed class LauncherSettings
     /// thrown, so a locked or unwritable file does not stop the launcher from
     /// starting; the value is resolved again on the next start.
     /// </summary>
-    private static void PersistLanguage(string filePath, Func<string> content)
+    private static void PersistSettings(string filePath, Func<string> content)
     {
         try
         {
