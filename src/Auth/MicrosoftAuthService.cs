@@ -177,8 +177,7 @@ public sealed class MicrosoftAuthService
         // hand back the rejected session, which is still in memory with more than 30 minutes left,
         // and the refresh token would never be used.
         DropMinecraftSession();
-        var fresh = await TrySilentAsync(ct);
-        return fresh;
+        return await TrySilentAsync(ct);
     }
 
     // ---------------------------------------------------------------- login
@@ -555,7 +554,7 @@ public sealed class MicrosoftAuthService
             // null.
             return root.ValueKind == JsonValueKind.Object
                 && root.TryGetProperty("XErr", out var x) && x.TryGetInt64(out var v)
-                ? v : (long?)null;
+                ? v : null;
         }
         catch (JsonException) { return null; }
     }

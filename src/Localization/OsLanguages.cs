@@ -58,7 +58,7 @@ public static class OsLanguages
                     if (value == nint.Zero || CFGetTypeID(value) != stringType)
                         continue;
                     // Locale identifiers are short.
-                    var need = (nint)CFStringGetMaximumSizeForEncoding(CFStringGetLength(value),
+                    var need = CFStringGetMaximumSizeForEncoding(CFStringGetLength(value),
                                    kCFStringEncodingUTF8) + 1;
                     // The +1 leaves room for the terminating NUL; an empty string gives 1 and is
                     // skipped, as is anything needing more than 256 bytes.

@@ -237,7 +237,7 @@ public static class Plural
             "pl" => n == 1 ? "one" : (i is >= 2 and <= 4 && !(d is >= 12 and <= 14) ? "few"
                                       : "many"),
             // fr pt: i in 0..1 ? one : other
-            "fr" or "pt" => (ulong)n <= 1 ? "one" : "other",
+            "fr" or "pt" => n <= 1 ? "one" : "other",
             "zh" => "other",
             _ => n == 1 ? "one" : "other" // en de es it tr
         };
