@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 
 namespace VelriVio.Launcher.Core.Download;
 
-public sealed partial class DownloadManager
+public sealed class DownloadManager
 {
     private readonly HttpClient _http;
     private readonly DownloadOptions _opt;
@@ -167,7 +167,7 @@ public sealed partial class DownloadManager
         return TimeSpan.FromMilliseconds(capped / 2 + jitter * capped / 2);
     }
 
-    private sealed partial class RetryAfterException : HttpRequestException
+    private sealed class RetryAfterException : HttpRequestException
     {
         public RetryAfterException(HttpStatusCode status, TimeSpan retryAfter)
             : base($"HTTP {(int)status}, retry after {retryAfter.TotalSeconds:0}s", null, status)
