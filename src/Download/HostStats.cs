@@ -30,7 +30,7 @@ public sealed class HostStats
     /// <summary>
     /// Holds the ticks of the closed busy windows.
     /// </summary>
-    private long _activeStamps;
+    private long _activeTicks;
 
     /// <summary>
     /// The time this host spent with a request in flight: overlapping requests
@@ -40,7 +40,7 @@ public sealed class HostStats
     {
         // Includes the window still open. For example, requests at 0–4 s and 2–6 s give 6 s, not
         // 8.
-        get { lock (_gate) return TimeSpan.FromSeconds((_activeStamps + (_inFlight > 0 ? _clock() - _activeSince : 0)) / (double)Stopwatch.Frequency); }
+        get { lock (_gate) return TimeSpan.FromSeconds((_activeTicks + (_inFlight > 0 ? _clock() - _activeSince : 0)) / (double)Stopwatch.Frequency); }
     }
 
     public double AverageBytesPerSecond
@@ -56,7 +56,7 @@ public sealed class HostStats
             // An end without a matching begin is ignored.
             if (_inFlight == 0) return;
             // The window closes and is added to the total only when the last request ends.
-            if (--_inFlight == 0) _activeStamps += _clock() - _activeSince;
+            if (--_inFlight == 0) _activeTicks += _clock() - _activeSince;
         }
     }
 }
