@@ -70,11 +70,11 @@ public sealed class FirstRunSizeEstimator
 
         // The loader name is trimmed and compared without regard to case, so " NeoForge " matches.
         // A null loader never matches.
-        bool loaderOwnsJava = string.Equals(loader?.Trim(), "neoforge", StringComparison.OrdinalIgnoreCase);
+        bool isNeoForge = string.Equals(loader?.Trim(), "neoforge", StringComparison.OrdinalIgnoreCase);
         long client = Missing("client");
         // This applies only when some of the client is missing. For example, a 30 MB client with
         // 10 MB missing gives Client 10 MB and ExtraDisk 30 MB.
-        long java = loaderOwnsJava && client > 0
+        long extraDisk = isNeoForge && client > 0
             ? list.Where(x => x.Stage == "client").Sum(x => x.TotalBytes)
             : 0L;
 
@@ -84,8 +84,8 @@ public sealed class FirstRunSizeEstimator
             Libraries: Missing("libraries"),
             Assets: Missing("assets"),
             World: Math.Max(0L, worldMissing),
-            ExtraDisk: java,
+            ExtraDisk: extraDisk,
             Files: list.Sum(x => Math.Max(0, x.MissingFiles)) + Math.Max(0, worldFiles),
-            LoaderLibrariesKnown: !loaderOwnsJava);
+            LoaderLibrariesKnown: !isNeoForge);
     }
 }
