@@ -302,7 +302,7 @@ public static class InstanceTools
 		// its worlds.
 		var spare = new HashSet<string>(UserDataNames, StringComparer.OrdinalIgnoreCase)
 		{
-			"velrivio-instance.json",
+			InstanceMarker.FileName,
 		};
 		foreach (var subDir in root.EnumerateFileSystemInfos())
 		{
