@@ -304,16 +304,16 @@ public static class InstanceTools
 		{
 			InstanceMarker.FileName,
 		};
-		foreach (var subDir in root.EnumerateFileSystemInfos())
+		foreach (var entry in root.EnumerateFileSystemInfos())
 		{
-			if (spare.Contains(subDir.Name))
+			if (spare.Contains(entry.Name))
 				continue;
 			// Only real directories are deleted recursively; a directory link is removed on its
 			// own.
-			if (subDir is DirectoryInfo d && !d.Attributes.HasFlag(FileAttributes.ReparsePoint))
+			if (entry is DirectoryInfo d && !d.Attributes.HasFlag(FileAttributes.ReparsePoint))
 				d.Delete(true);
 			else
-				subDir.Delete(); // a file or a link: a link goes, its target stays
+				entry.Delete(); // a file or a link: a link goes, its target stays
 		}
 		// Freed bytes example: 500 MB before and 120 MB of saves left give 380 MB.
 		return before - InstallLibrary.DirectorySize(plan.Folder);
