@@ -238,12 +238,11 @@ public sealed class DownloadSession : IDisposable
     internal void AddDone(long n)
     {
         var done = Interlocked.Add(ref _bytesDone, n);
-        long total, seen;
+        long total;
         do
         {
-            seen = done;
             total = Interlocked.Read(in _bytesTotal);
-        } while (seen > total && Interlocked.CompareExchange(ref _bytesTotal, done, total) != total);
+        } while (done > total && Interlocked.CompareExchange(ref _bytesTotal, done, total) != total);
         Report();
     }
 
@@ -254,13 +253,12 @@ public sealed class DownloadSession : IDisposable
         if (!planned) return;
         Interlocked.Increment(ref _filesDone);
         // The file total never ends up smaller than the files already done.
-        int files, total, seen;
+        int files, total;
         do
         {
             files = Volatile.Read(in _filesDone);
             total = Volatile.Read(in _filesTotal);
-            seen = total;
-        } while (files > total && Interlocked.CompareExchange(ref _filesTotal, _filesDone, seen) != seen);
+        } while (files > total && Interlocked.CompareExchange(ref _filesTotal, _filesDone, total) != total);
         Report();
     }
 
