@@ -154,14 +154,14 @@ public static partial class CrashRedactor
     {
         // Only the part before % is parsed, so a scope suffix such as %eth0 does not make a real
         // address fail.
-        var zone = v.Split('%')[0];
-        if (!IPAddress.TryParse(zone, out var ip) || ip.AddressFamily != AddressFamily.InterNetworkV6)
+        var address = v.Split('%')[0];
+        if (!IPAddress.TryParse(address, out var ip) || ip.AddressFamily != AddressFamily.InterNetworkV6)
             return false;
         // Shape guard against clock times and other colon runs that parse as addresses:
         // at least two groups, a digit, and either a :: compression or five or more colons.
-        return zone.Split(':', StringSplitOptions.RemoveEmptyEntries).Length >= 2
-            && zone.Any(char.IsDigit)
-            && (zone.Contains("::") || zone.Count(c => c == ':') >= 5);
+        return address.Split(':', StringSplitOptions.RemoveEmptyEntries).Length >= 2
+            && address.Any(char.IsDigit)
+            && (address.Contains("::") || address.Count(c => c == ':') >= 5);
     }
 
     /// <summary>Caps to 256 KiB at a UTF-8 byte boundary, keeping the head and the tail.</summary>
