@@ -69,6 +69,7 @@ public sealed class PlayTests : IAsyncLifetime
             var exit = new TaskCompletionSource<int?>();
             GameExitWatch.Watch(game, code => exit.TrySetResult(code));
             Assert.Equal(0, await exit.Task.WaitAsync(TimeSpan.FromMinutes(1)));
+            await game.WaitForExitAsync(); // the game's last output lines reach the log after Exited
         }
         var session = l.Play.LastSession!;
         Assert.Equal(("srv-neoforge", "neoforge-1"), (session.ServerId, session.BuildId));
